@@ -734,6 +734,9 @@ namespace ZalteVan {
 
             if (!(hasSel || drag == DragMode.NewSelection)) {
                 DrawHint(g);
+                // libgdiplus (Mono) may still hold queued drawing when the double buffer is copied
+                // to the window, which would then show the previous frame.
+                g.Flush();
                 return;
             }
 
@@ -752,6 +755,7 @@ namespace ZalteVan {
             DrawSizeLabel(g);
 
             if (hasSel) DrawToolbars(g);
+            g.Flush();
         }
 
         private void DrawHint(Graphics g) {

@@ -29,9 +29,9 @@ namespace ZalteVan
                 png = ms.ToArray();
             }
             // OpenClipboard needs a window that will own the data; this one is destroyed at the
-            // end.
-            var clipboard = new NativeWindow();
-            clipboard.CreateHandle(new CreateParams());
+            // end. A Control rather than a bare NativeWindow, which Mono can neither create
+            // without a caption nor destroy.
+            var clipboard = new Control();
             try
             {
                 // Another process may be holding the clipboard; up to 10 tries at 100 ms each give
@@ -64,7 +64,7 @@ namespace ZalteVan
             }
             finally
             {
-                clipboard.DestroyHandle();
+                clipboard.Dispose();
             }
         }
 

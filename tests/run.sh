@@ -1,0 +1,14 @@
+#!/bin/sh
+# Builds ZalteVan and its tests, the Win32 stand-in beside them, and runs the tests under Xvfb.
+set -e
+cd "$(dirname "$0")/.."
+missing=""
+for p in mono-devel libgdiplus xvfb xauth; do
+    dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
+done
+[ -z "$missing" ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing; }
+dotnet build tests/ZalteVan.Tests.csproj
+stubs/build.sh tests/bin/Debug/net48
+export CLIPBOARD_DIR="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)" MONO_WINFORMS_XIM_STYLE=disabled
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    tests/bin/Debug/net48/ZalteVan.Tests.dll -noappdomain
