@@ -2,9 +2,12 @@
  * Stand-in for Windows: the user32, kernel32 and gdi32 functions that NativeMethods imports,
  * for running ZalteVan under Mono on Linux. build.sh compiles it into libwin32.so and maps the
  * three DLL names to it. Memory blocks are real; the clipboard keeps what it is handed and writes
- * each format as a file into $CLIPBOARD_DIR (default /tmp/clipboard).
+ * each format as a file into $CLIPBOARD_DIR (default /tmp/clipboard); fonts added from memory are
+ * made drawable (see AddFontMemResourceEx).
  */
+#define _GNU_SOURCE
 #include <dirent.h>
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -55,6 +58,60 @@ void *GlobalFree(void *mem)
 {
     free(mem);
     return NULL;
+}
+
+/* ---- gdi32: fonts ---- */
+
+static uint32_t be32(const unsigned char *p)
+{
+    return (uint32_t)p[0] << 24 | (uint32_t)p[1] << 16 | (uint32_t)p[2] << 8 | p[3];
+}
+
+/*
+ * On Windows the font is drawable as soon as AddFontMemResourceEx returns. Here text goes through
+ * libgdiplus and Pango: libgdiplus hands each private font collection's fontconfig set to a Pango
+ * font map while the set is still empty, and Pango reads a map's font list only then, so the
+ * fonts added later never draw. With this library preloaded (LD_PRELOAD), it notes those maps,
+ * and AddFontMemResourceEx has Pango read their fonts again.
+ */
+#define MAX_MAPS 16
+static void *font_maps[MAX_MAPS];
+static int font_map_count;
+
+void pango_fc_font_map_set_config(void *map, void *config)
+{
+    void (*real)(void *, void *) = (void (*)(void *, void *))dlsym(RTLD_NEXT, "pango_fc_font_map_set_config");
+    void (*weak)(void *, void **) = (void (*)(void *, void **))dlsym(RTLD_DEFAULT, "g_object_add_weak_pointer");
+    if (config && weak && font_map_count < MAX_MAPS)
+    {
+        /* The entry turns NULL when the map is freed. */
+        font_maps[font_map_count] = map;
+        weak(map, &font_maps[font_map_count++]);
+    }
+    real(map, config);
+}
+
+/* Checks the font file and counts its fonts, as Windows reports them: several in a collection
+ * (ttcf), else one. */
+void *AddFontMemResourceEx(const void *font, unsigned length, void *reserved, unsigned *fonts)
+{
+    static intptr_t handles;
+    const unsigned char *p = font;
+    (void)reserved;
+    if (!p || length < 12 || !fonts)
+        return NULL;
+    uint32_t tag = be32(p);
+    if (tag == 0x74746366) /* 'ttcf' */
+        *fonts = be32(p + 8);
+    else if (tag == 0x00010000 || tag == 0x4F54544F || tag == 0x74727565) /* TrueType, 'OTTO', 'true' */
+        *fonts = 1;
+    else
+        return NULL;
+    void (*changed)(void *) = (void (*)(void *))dlsym(RTLD_DEFAULT, "pango_fc_font_map_config_changed");
+    for (int i = 0; i < font_map_count && changed; i++)
+        if (font_maps[i])
+            changed(font_maps[i]);
+    return (void *)++handles;
 }
 
 /* ---- user32: clipboard ---- */
