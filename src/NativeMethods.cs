@@ -10,6 +10,7 @@ namespace ZalteVan
         public const uint GMEM_MOVEABLE = 2;
         public const uint MOD_NOREPEAT = 0x4000;
         public const int WM_HOTKEY = 0x312;
+        public const uint MOUSEEVENTF_WHEEL = 0x0800;
 
         [DllImport("user32.dll")]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
@@ -37,6 +38,9 @@ namespace ZalteVan
 
         [DllImport("user32.dll")]
         public static extern bool UnregisterHotKey(IntPtr hWnd, int id);
+
+        [DllImport("user32.dll")]
+        public static extern void mouse_event(uint flags, int dx, int dy, int data, UIntPtr extraInfo);
 
         [DllImport("kernel32.dll")]
         public static extern IntPtr GlobalAlloc(uint flags, UIntPtr bytes);

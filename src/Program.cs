@@ -8,6 +8,7 @@ namespace ZalteVan
     internal static class Program
     {
         private const int CaptureHotkeyId = 1;
+        private const int ScrollCaptureHotkeyId = 2;
 
         [STAThread]
         private static void Main()
@@ -22,7 +23,18 @@ namespace ZalteVan
             {
                 hotkeys = new HotkeyWindow();
                 hotkeys.Register(CaptureHotkeyId, settings.CaptureHotkey);
-                hotkeys.Pressed += id => Capture(settings);
+                hotkeys.Register(ScrollCaptureHotkeyId, settings.ScrollCaptureHotkey);
+                hotkeys.Pressed += id =>
+                {
+                    if (id == ScrollCaptureHotkeyId)
+                    {
+                        StartScrollCapture(settings);
+                    }
+                    else
+                    {
+                        Capture(settings);
+                    }
+                };
             }
             catch (Exception)
             {
@@ -40,6 +52,7 @@ namespace ZalteVan
                 Visible = true
             };
             menu.Items.Add("Capturar", null, (s, e) => Capture(settings));
+            menu.Items.Add("Captura com rolagem", null, (s, e) => StartScrollCapture(settings));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Sair", null, (s, e) =>
             {
@@ -49,6 +62,11 @@ namespace ZalteVan
                 Application.Exit();
             });
             Application.Run();
+        }
+
+        private static void StartScrollCapture(Settings settings)
+        {
+            Capture(settings, CaptureFormMode.ScrollSelect).RegionChosen += region => ScrollCapture.Run(region, settings);
         }
 
         /// <summary>Congela a tela virtual inteira e abre o overlay sobre ela; o form fica dono do bitmap.</summary>

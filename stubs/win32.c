@@ -3,7 +3,7 @@
  * for running ZalteVan under Mono on Linux. build.sh compiles it into libwin32.so and maps the
  * three DLL names to it. Memory blocks are real; the clipboard keeps what it is handed and writes
  * each format as a file into $CLIPBOARD_DIR (default /tmp/clipboard); fonts added from memory are
- * made drawable (see AddFontMemResourceEx).
+ * made drawable (see AddFontMemResourceEx); the mouse wheel turns through XTest.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -14,6 +14,8 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include <X11/Xlib.h>
+#include <X11/extensions/XTest.h>
 
 typedef int BOOL;
 
@@ -238,6 +240,27 @@ intptr_t SendMessage(void *hwnd, int msg, intptr_t wparam, intptr_t lparam)
 {
     (void)hwnd, (void)msg, (void)wparam, (void)lparam;
     return 0;
+}
+
+/* Only the wheel is used: each 120 units become one X wheel click (button 4 up, 5 down), sent
+ * with XTest on $DISPLAY to the window under the pointer. */
+#define MOUSEEVENTF_WHEEL 0x0800
+
+void mouse_event(unsigned flags, int dx, int dy, int data, uintptr_t extra)
+{
+    (void)dx, (void)dy, (void)extra;
+    if (!(flags & MOUSEEVENTF_WHEEL))
+        return;
+    Display *display = XOpenDisplay(NULL);
+    if (!display)
+        return;
+    unsigned button = data > 0 ? 4 : 5;
+    for (int clicks = abs(data) / 120; clicks > 0; clicks--)
+    {
+        XTestFakeButtonEvent(display, button, True, CurrentTime);
+        XTestFakeButtonEvent(display, button, False, CurrentTime);
+    }
+    XCloseDisplay(display);
 }
 
 /* There is no global hotkey service here: registering is refused, as for a taken shortcut. */

@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")/.."
 missing=""
-for p in mono-devel libgdiplus xvfb xauth; do
+for p in mono-devel libgdiplus xvfb xauth gcc libxtst-dev; do
     dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
 done
 [ -z "$missing" ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing; }
