@@ -10,5 +10,6 @@ done
 dotnet build tests/ZalteVan.Tests.csproj
 stubs/build.sh tests/bin/Debug/net48
 export CLIPBOARD_DIR="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)" MONO_WINFORMS_XIM_STYLE=disabled
+export XDG_OPEN_LOG="$(mktemp -u)" PATH="$PWD/stubs:$PATH"
 xvfb-run -a env LD_PRELOAD="$PWD/tests/bin/Debug/net48/libwin32.so" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/bin/Debug/net48/ZalteVan.Tests.dll -noappdomain
