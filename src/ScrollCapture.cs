@@ -57,7 +57,7 @@ namespace ZalteVan
             {
                 width = first.Width;
                 height = first.Height;
-                previous = Pixels(first);
+                previous = Renderer.Pixels(first, new Rectangle(Point.Empty, first.Size));
             }
             var result = new List<int>(previous);
             for (int step = 0; step < MaxSteps; step++)
@@ -66,7 +66,7 @@ namespace ZalteVan
                 int[] frame;
                 using (Bitmap bmp = grab())
                 {
-                    frame = Pixels(bmp);
+                    frame = Renderer.Pixels(bmp, new Rectangle(Point.Empty, bmp.Size));
                 }
                 int shift = FindShift(previous, frame, width, height);
                 if (shift <= 0)
@@ -107,16 +107,6 @@ namespace ZalteVan
                 }
             }
             return -1;
-        }
-
-        private static int[] Pixels(Bitmap bmp)
-        {
-            BitmapData data = bmp.LockBits(new Rectangle(Point.Empty, bmp.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            var pixels = new int[bmp.Width * bmp.Height];
-            // 32-bit rows have no padding, so the stride is the width.
-            Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
-            bmp.UnlockBits(data);
-            return pixels;
         }
     }
 }
