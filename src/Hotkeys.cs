@@ -237,11 +237,14 @@ namespace ZalteVan
 
     /// <summary>
     /// Janela de mensagens que recebe <c>WM_HOTKEY</c>. O handle é criado no
-    /// construtor (com <c>hWndParent = HWND_MESSAGE</c>), então os atalhos podem
+    /// construtor (no Windows com <c>hWndParent = HWND_MESSAGE</c>), então os atalhos podem
     /// ser registrados antes de qualquer Form abrir.
     /// </summary>
     internal sealed class HotkeyWindow : NativeWindow, IDisposable
     {
+        // Mono can neither make a message-only window nor destroy a bare NativeWindow's handle.
+        private static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+
         private readonly List<int> ids = new List<int>();
 
         /// <summary>Chamado na thread de UI (a da mensagem) com o id do atalho.</summary>
@@ -250,7 +253,8 @@ namespace ZalteVan
         public HotkeyWindow()
         {
             // HWND_MESSAGE makes a message-only window that receives WM_HOTKEY but is never shown.
-            CreateHandle(new CreateParams { Parent = new System.IntPtr(-3) /* HWND_MESSAGE */ });
+            // Under Mono a parentless window that is never shown does the same; it needs a caption.
+            CreateHandle(Mono ? new CreateParams { Caption = "" } : new CreateParams { Parent = new System.IntPtr(-3) /* HWND_MESSAGE */ });
         }
 
         /// <summary>Registra o atalho; false, sem registrar nada, se o sistema recusar (já em uso).</summary>
@@ -296,7 +300,10 @@ namespace ZalteVan
         {
             // Unregistering comes before DestroyHandle because the ids are bound to this handle.
             UnregisterAll();
-            DestroyHandle();
+            if (!Mono)
+            {
+                DestroyHandle();
+            }
         }
     }
 }

@@ -22,29 +22,19 @@ namespace ZalteVan
             Fonts.Load();
             Settings settings = Settings.Load();
 
-            HotkeyWindow hotkeys = null;
-            try
+            var hotkeys = new HotkeyWindow();
+            RegisterHotkeys(hotkeys, settings);
+            hotkeys.Pressed += id =>
             {
-                hotkeys = new HotkeyWindow();
-                RegisterHotkeys(hotkeys, settings);
-                hotkeys.Pressed += id =>
+                if (id == ScrollCaptureHotkeyId)
                 {
-                    if (id == ScrollCaptureHotkeyId)
-                    {
-                        StartScrollCapture(settings);
-                    }
-                    else
-                    {
-                        Capture(settings);
-                    }
-                };
-            }
-            catch (Exception)
-            {
-                // Where no message-only window can be made (Mono), there are no global shortcuts
-                // and the tray menu starts every capture.
-                hotkeys = null;
-            }
+                    StartScrollCapture(settings);
+                }
+                else
+                {
+                    Capture(settings);
+                }
+            };
 
             var tray = new NotifyIcon
             {
@@ -56,7 +46,7 @@ namespace ZalteVan
             {
                 tray.Visible = false;
                 tray.Dispose();
-                hotkeys?.Dispose();
+                hotkeys.Dispose();
                 Application.Exit();
             });
             Application.Run();
@@ -111,8 +101,7 @@ namespace ZalteVan
         {
             using (var dialog = new ShortcutsDialog(settings))
             {
-                // Without a HotkeyWindow (Mono) the dialog still saves the values.
-                if (dialog.ShowDialog() != DialogResult.OK || hotkeys == null)
+                if (dialog.ShowDialog() != DialogResult.OK)
                 {
                     return;
                 }

@@ -4,7 +4,7 @@
 # gdi32 to it. Only for running under Mono; the Windows build never runs this.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-gcc -shared -fPIC -O2 -Wall -o "$here/libwin32.so" "$here/win32.c" -lX11 -lXtst
+gcc -shared -fPIC -O2 -Wall -o "$here/libwin32.so" "$here/win32.c" -pthread -lX11 -lXtst
 for dir in "$@"; do
     cp "$here/libwin32.so" "$dir/"
     config="$dir/ZalteVan.exe.config"

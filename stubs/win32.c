@@ -3,18 +3,23 @@
  * for running ZalteVan under Mono on Linux. build.sh compiles it into libwin32.so and maps the
  * three DLL names to it. Memory blocks are real; the clipboard keeps what it is handed and writes
  * each format as a file into $CLIPBOARD_DIR (default /tmp/clipboard); fonts added from memory are
- * made drawable (see AddFontMemResourceEx); the mouse wheel turns through XTest.
+ * made drawable (see AddFontMemResourceEx); the mouse wheel turns through XTest; RegisterHotKey
+ * grabs the key on the X root window and posts WM_HOTKEY to the window on each press.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <dlfcn.h>
+#include <poll.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include <X11/XKBlib.h>
 #include <X11/Xlib.h>
+#include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 
 typedef int BOOL;
@@ -263,15 +268,213 @@ void mouse_event(unsigned flags, int dx, int dy, int data, uintptr_t extra)
     XCloseDisplay(display);
 }
 
-/* There is no global hotkey service here: registering is refused, as for a taken shortcut. */
+/*
+ * Global hotkeys: X's own global shortcut, a passive key grab on the root window. A thread of the
+ * library's own X connection waits for the presses and posts WM_HOTKEY to the window, as a
+ * ClientMessage that Mono hands to that handle's WndProc.
+ */
+#define MOD_ALT 0x0001
+#define MOD_CONTROL 0x0002
+#define MOD_SHIFT 0x0004
+#define MOD_WIN 0x0008
+#define MOD_NOREPEAT 0x4000
+#define WM_HOTKEY 0x0312
+#define MAX_HOTKEYS 64
+
+static Display *hotkey_display;
+static int grab_failed;
+static struct
+{
+    Window hwnd;
+    int id;
+    unsigned modifiers, vk, mask, down;
+    KeyCode code;
+} hotkeys[MAX_HOTKEYS];
+static int hotkey_count;
+
+/* Windows' virtual keys as X keysyms: every key that Hotkeys.Validate lets through. */
+static KeySym keysym_of(unsigned vk)
+{
+    static const struct
+    {
+        unsigned vk;
+        KeySym sym;
+    } named[] = {
+        {0x08, XK_BackSpace}, {0x09, XK_Tab}, {0x0C, XK_Clear}, {0x0D, XK_Return}, {0x13, XK_Pause},
+        {0x14, XK_Caps_Lock}, {0x1B, XK_Escape}, {0x20, XK_space}, {0x21, XK_Prior}, {0x22, XK_Next},
+        {0x23, XK_End}, {0x24, XK_Home}, {0x25, XK_Left}, {0x26, XK_Up}, {0x27, XK_Right},
+        {0x28, XK_Down}, {0x29, XK_Select}, {0x2A, XK_Print}, {0x2B, XK_Execute}, {0x2C, XK_Print},
+        {0x2D, XK_Insert}, {0x2E, XK_Delete}, {0x2F, XK_Help}, {0x5D, XK_Menu}, {0x6A, XK_KP_Multiply},
+        {0x6B, XK_KP_Add}, {0x6C, XK_KP_Separator}, {0x6D, XK_KP_Subtract}, {0x6E, XK_KP_Decimal},
+        {0x6F, XK_KP_Divide}, {0x90, XK_Num_Lock}, {0x91, XK_Scroll_Lock}, {0xBA, XK_semicolon},
+        {0xBB, XK_equal}, {0xBC, XK_comma}, {0xBD, XK_minus}, {0xBE, XK_period}, {0xBF, XK_slash},
+        {0xC0, XK_grave}, {0xDB, XK_bracketleft}, {0xDC, XK_backslash}, {0xDD, XK_bracketright},
+        {0xDE, XK_apostrophe}, {0xE2, XK_less},
+    };
+    if (vk >= 'A' && vk <= 'Z')
+        return XK_a + (vk - 'A');
+    if (vk >= '0' && vk <= '9')
+        return XK_0 + (vk - '0');
+    if (vk >= 0x60 && vk <= 0x69)
+        return XK_KP_0 + (vk - 0x60);
+    if (vk >= 0x70 && vk <= 0x87)
+        return XK_F1 + (vk - 0x70);
+    for (size_t i = 0; i < sizeof named / sizeof named[0]; i++)
+        if (named[i].vk == vk)
+            return named[i].sym;
+    return NoSymbol;
+}
+
+/* Windows ignores Caps Lock and Num Lock, so each grab is made with them held as well. */
+static unsigned num_lock_mask(void)
+{
+    unsigned mask = 0;
+    KeyCode num = XKeysymToKeycode(hotkey_display, XK_Num_Lock);
+    XModifierKeymap *map = XGetModifierMapping(hotkey_display);
+    for (int i = 0; num && i < 8 * map->max_keypermod; i++)
+        if (map->modifiermap[i] == num)
+            mask = 1u << (i / map->max_keypermod);
+    XFreeModifiermap(map);
+    return mask;
+}
+
+static void grab(KeyCode code, unsigned mask, int on)
+{
+    unsigned locks[] = {0, LockMask, num_lock_mask(), LockMask | num_lock_mask()};
+    Window root = DefaultRootWindow(hotkey_display);
+    for (int i = 0; i < 4; i++)
+        if (on)
+            XGrabKey(hotkey_display, code, mask | locks[i], root, False, GrabModeAsync, GrabModeAsync);
+        else
+            XUngrabKey(hotkey_display, code, mask | locks[i], root);
+}
+
+/* Another client holding the key answers the grab with BadAccess; caught here, it never reaches
+ * Mono's handler. Errors of other connections go on to the handler that was there. */
+static int (*previous_handler)(Display *, XErrorEvent *);
+
+static int on_grab_error(Display *display, XErrorEvent *error)
+{
+    if (display != hotkey_display)
+        return previous_handler(display, error);
+    grab_failed = 1;
+    return 0;
+}
+
+static void post_hotkey(int i)
+{
+    XEvent e = {0};
+    e.xclient.type = ClientMessage;
+    e.xclient.window = hotkeys[i].hwnd;
+    e.xclient.message_type = XInternAtom(hotkey_display, "_SWF_PostMessageAtom", False);
+    e.xclient.format = 32;
+    e.xclient.data.l[0] = (long)hotkeys[i].hwnd;
+    e.xclient.data.l[1] = WM_HOTKEY;
+    e.xclient.data.l[2] = hotkeys[i].id;
+    e.xclient.data.l[3] = (long)((hotkeys[i].modifiers & 0xF) | hotkeys[i].vk << 16);
+    XSendEvent(hotkey_display, hotkeys[i].hwnd, False, 0, &e);
+}
+
+/* Waits on the connection's socket and reads its events only under the display lock, so that a
+ * grab's error is read by RegisterHotKey's XSync and not here. */
+static void *hotkey_loop(void *unused)
+{
+    struct pollfd fd = {ConnectionNumber(hotkey_display), POLLIN, 0};
+    (void)unused;
+    for (;;)
+    {
+        poll(&fd, 1, -1);
+        XLockDisplay(hotkey_display);
+        while (XPending(hotkey_display))
+        {
+            XEvent e;
+            XNextEvent(hotkey_display, &e);
+            if (e.type != KeyPress && e.type != KeyRelease)
+                continue;
+            unsigned state = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
+            for (int i = 0; i < hotkey_count; i++)
+            {
+                /* A release counts whatever modifiers are still held. */
+                if (hotkeys[i].code != e.xkey.keycode)
+                    continue;
+                if (e.type == KeyRelease)
+                    hotkeys[i].down = 0;
+                else if (hotkeys[i].mask == state && !(hotkeys[i].down++ && (hotkeys[i].modifiers & MOD_NOREPEAT)))
+                    post_hotkey(i);
+            }
+        }
+        XFlush(hotkey_display);
+        XUnlockDisplay(hotkey_display);
+    }
+    return NULL;
+}
+
 BOOL RegisterHotKey(void *hwnd, int id, unsigned modifiers, unsigned vk)
 {
-    (void)hwnd, (void)id, (void)modifiers, (void)vk;
-    return 0;
+    static pthread_mutex_t start = PTHREAD_MUTEX_INITIALIZER;
+    pthread_mutex_lock(&start);
+    if (!hotkey_display && (hotkey_display = XOpenDisplay(NULL)) != NULL)
+    {
+        pthread_t thread;
+        /* A held key then repeats presses alone, without releases between them. */
+        XkbSetDetectableAutoRepeat(hotkey_display, True, NULL);
+        pthread_create(&thread, NULL, hotkey_loop, NULL);
+    }
+    pthread_mutex_unlock(&start);
+    KeySym sym = keysym_of(vk);
+    if (!hotkey_display || sym == NoSymbol)
+        return 0;
+    XLockDisplay(hotkey_display);
+    KeyCode code = XKeysymToKeycode(hotkey_display, sym);
+    unsigned mask = (modifiers & MOD_ALT ? Mod1Mask : 0) | (modifiers & MOD_CONTROL ? ControlMask : 0) |
+                    (modifiers & MOD_SHIFT ? ShiftMask : 0) | (modifiers & MOD_WIN ? Mod4Mask : 0);
+    BOOL ok = code != 0 && hotkey_count < MAX_HOTKEYS;
+    /* As on Windows, a key and modifiers that are already registered are refused. */
+    for (int i = 0; ok && i < hotkey_count; i++)
+        ok = !(hotkeys[i].code == code && hotkeys[i].mask == mask);
+    if (ok)
+    {
+        grab_failed = 0;
+        previous_handler = XSetErrorHandler(on_grab_error);
+        grab(code, mask, 1);
+        XSync(hotkey_display, False);
+        XSetErrorHandler(previous_handler);
+        if (grab_failed)
+        {
+            grab(code, mask, 0);
+            XSync(hotkey_display, False);
+        }
+        ok = !grab_failed;
+    }
+    if (ok)
+    {
+        hotkeys[hotkey_count].hwnd = (Window)hwnd;
+        hotkeys[hotkey_count].id = id;
+        hotkeys[hotkey_count].modifiers = modifiers;
+        hotkeys[hotkey_count].vk = vk;
+        hotkeys[hotkey_count].mask = mask;
+        hotkeys[hotkey_count].down = 0;
+        hotkeys[hotkey_count++].code = code;
+    }
+    XUnlockDisplay(hotkey_display);
+    return ok;
 }
 
 BOOL UnregisterHotKey(void *hwnd, int id)
 {
-    (void)hwnd, (void)id;
-    return 0;
+    BOOL found = 0;
+    if (!hotkey_display)
+        return 0;
+    XLockDisplay(hotkey_display);
+    for (int i = 0; i < hotkey_count && !found; i++)
+    {
+        if (hotkeys[i].hwnd != (Window)hwnd || hotkeys[i].id != id)
+            continue;
+        grab(hotkeys[i].code, hotkeys[i].mask, 0);
+        XFlush(hotkey_display);
+        hotkeys[i] = hotkeys[--hotkey_count];
+        found = 1;
+    }
+    XUnlockDisplay(hotkey_display);
+    return found;
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -17,6 +20,50 @@ namespace ZalteVan.Tests
 
         private static HotkeyBox[] Boxes(ShortcutsDialog dialog) =>
             dialog.Controls[0].Controls.OfType<HotkeyBox>().ToArray();
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [DllImport("libX11.so.6")]
+        private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        [DllImport("libXtst.so.6")]
+        private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, int isPress, UIntPtr delay);
+
+        // Presses and releases Print Screen on the test's display, then lets the messages arrive.
+        private static void PressPrintScreen()
+        {
+            IntPtr display = XOpenDisplay(null);
+            byte code = XKeysymToKeycode(display, new IntPtr(0xFF61) /* XK_Print */);
+            XTestFakeKeyEvent(display, code, 1, UIntPtr.Zero);
+            XTestFakeKeyEvent(display, code, 0, UIntPtr.Zero);
+            XCloseDisplay(display);
+            for (int i = 0; i < 20; i++)
+            {
+                Thread.Sleep(50);
+                Application.DoEvents();
+            }
+        }
+
+        [Fact]
+        public void PrintScreenRaisesTheRegisteredIdUntilUnregistered()
+        {
+            using (var hotkeys = new HotkeyWindow())
+            {
+                var pressed = new List<int>();
+                hotkeys.Pressed += pressed.Add;
+                Assert.True(hotkeys.Register(1, Keys.Snapshot));
+                PressPrintScreen();
+                Assert.Equal(new[] { 1 }, pressed);
+
+                hotkeys.UnregisterAll();
+                PressPrintScreen();
+                Assert.Equal(new[] { 1 }, pressed);
+            }
+        }
 
         [Fact]
         public void ValidateRefusesPlainTypingKeysOnly()
