@@ -282,6 +282,7 @@ void mouse_event(unsigned flags, int dx, int dy, int data, uintptr_t extra)
 #define MAX_HOTKEYS 64
 
 static Display *hotkey_display;
+static Atom post_atom;
 static int grab_failed;
 static struct
 {
@@ -340,7 +341,8 @@ static unsigned num_lock_mask(void)
 
 static void grab(KeyCode code, unsigned mask, int on)
 {
-    unsigned locks[] = {0, LockMask, num_lock_mask(), LockMask | num_lock_mask()};
+    unsigned num_lock = num_lock_mask();
+    unsigned locks[] = {0, LockMask, num_lock, LockMask | num_lock};
     Window root = DefaultRootWindow(hotkey_display);
     for (int i = 0; i < 4; i++)
         if (on)
@@ -366,7 +368,7 @@ static void post_hotkey(int i)
     XEvent e = {0};
     e.xclient.type = ClientMessage;
     e.xclient.window = hotkeys[i].hwnd;
-    e.xclient.message_type = XInternAtom(hotkey_display, "_SWF_PostMessageAtom", False);
+    e.xclient.message_type = post_atom;
     e.xclient.format = 32;
     e.xclient.data.l[0] = (long)hotkeys[i].hwnd;
     e.xclient.data.l[1] = WM_HOTKEY;
@@ -418,6 +420,7 @@ BOOL RegisterHotKey(void *hwnd, int id, unsigned modifiers, unsigned vk)
         pthread_t thread;
         /* A held key then repeats presses alone, without releases between them. */
         XkbSetDetectableAutoRepeat(hotkey_display, True, NULL);
+        post_atom = XInternAtom(hotkey_display, "_SWF_PostMessageAtom", False);
         pthread_create(&thread, NULL, hotkey_loop, NULL);
     }
     pthread_mutex_unlock(&start);
