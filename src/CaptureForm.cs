@@ -106,9 +106,11 @@ namespace ZalteVan {
 
         /// <summary>
         /// Settings are saved on every close, so colour, width and style choices persist. The
-        /// source bitmap is owned and disposed here.
+        /// source bitmap is owned and disposed here, and text still being edited is committed so
+        /// the editor's font is disposed too.
         /// </summary>
         protected override void OnFormClosed(FormClosedEventArgs e) {
+            CommitText();
             settings.Save();
             base.OnFormClosed(e);
             source.Dispose();
